@@ -14,6 +14,7 @@ namespace CommandLineEmailer.Tests
 	{
 		private readonly SimpleSmtpServer _server = SimpleSmtpServer.Start(25);
 		private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+		private static readonly string Exe = FindExe();
 
 		public void Dispose()
 		{
@@ -34,7 +35,7 @@ namespace CommandLineEmailer.Tests
 		private string Run(params string[] args)
 		{
 			var psi = new ProcessStartInfo("mono") { WorkingDirectory = _dir, RedirectStandardOutput = true, UseShellExecute = false };
-			psi.ArgumentList.Add(FindExe());
+			psi.ArgumentList.Add(Exe);
 			foreach (var a in args) psi.ArgumentList.Add(a);
 			using var p = Process.Start(psi)!;
 			string output = p.StandardOutput.ReadToEnd();
