@@ -11,9 +11,9 @@ namespace CommandLineEmailer
 		{
 			_switches = new StringDictionary();
 
-			// Splitting on every '/' also cuts values that contain '/', such as paths or dates,
-			// into extra chunks.
-			string[] arrCommandLineArguments = sCommandLine.Split(new char[]{'/'});
+			// Splitting only where a '/' starts an argument, after a space or an opening quote,
+			// keeps values that contain '/', such as paths or dates, whole.
+			string[] arrCommandLineArguments = sCommandLine.Split(new string[]{" /", " \"/"}, StringSplitOptions.None);
 
 			foreach (string sArg in arrCommandLineArguments)
 			{

@@ -66,7 +66,7 @@ namespace CommandLineEmailer.Tests
 		public void SendsFromSwitches()
 		{
 			string output = Run("/smtp:127.0.0.1", "/f:sender@example.com", "/to:one@example.com;two@example.com",
-				"/cc:copy@example.com", "/bcc:hidden@example.com", "/s:Hello there", "/b:First line");
+				"/cc:copy@example.com", "/bcc:hidden@example.com", "/s:Report 12/14/2026", "/b:First line");
 
 			Assert.Contains("Mail sent.", output);
 			MimeMessage m = SingleMail();
@@ -74,7 +74,7 @@ namespace CommandLineEmailer.Tests
 			Assert.Equal(new[] { "one@example.com", "two@example.com" }, m.To.Mailboxes.Select(a => a.Address));
 			Assert.Equal("copy@example.com", m.Cc.Mailboxes.Single().Address);
 			Assert.Equal("hidden@example.com", _server.ReceivedEmail[0].BccAddresses.Single().Address);
-			Assert.Equal("Hello there", m.Subject);
+			Assert.Equal("Report 12/14/2026", m.Subject);
 			Assert.StartsWith("First line\n", Body(m));
 		}
 
