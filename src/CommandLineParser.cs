@@ -29,7 +29,7 @@ namespace CommandLineEmailer
 						string s2 = sTrim.Substring(o + 1);
 						// All double quotes are stripped from the value, so quoted values with
 						// spaces keep their spaces but lose the quotes.
-						_switches.Add(s1.Trim(), s2.Replace("\"","").Trim());
+						_switches.Add(s1.Trim(), s2.Trim().Replace("\"",""));
 					}
 					else
 					{
