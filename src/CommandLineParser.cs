@@ -20,16 +20,16 @@ namespace CommandLineEmailer
 				string sTrim = sArg.Trim();
 				if (sTrim != "")
 				{
-					int o = sTrim.IndexOf(":");
+					int iColon = sTrim.IndexOf(":");
 					// Only a colon after at least one character starts a value; a chunk without
 					// one becomes a flag with an empty value.
-					if (o > 0)
+					if (iColon > 0)
 					{
-						string s1 = sTrim.Substring(0, o);
-						string s2 = sTrim.Substring(o + 1);
+						string sKey = sTrim.Substring(0, iColon);
+						string sValue = sTrim.Substring(iColon + 1);
 						// All double quotes are stripped from the value, so quoted values with
 						// spaces keep their spaces but lose the quotes.
-						_switches.Add(s1.Trim(), s2.Trim().Replace("\"",""));
+						_switches.Add(sKey.Trim(), sValue.Trim().Replace("\"",""));
 					}
 					else
 					{
